@@ -19,7 +19,6 @@ using Color = System.Drawing.Color;
 using Brushes = System.Drawing.Brushes;
 using DashStyle = System.Drawing.Drawing2D.DashStyle;
 using System.Drawing.Drawing2D;
-using Syncfusion.XlsIO;
 using System.Text.Json;
 
 namespace ThiepGenerator
@@ -238,6 +237,23 @@ namespace ThiepGenerator
 
             pageScroll.Controls.Add(card);
             tab.Controls.Add(pageScroll);
+        }
+
+        // Nút "TẠO QR CODE": việc tạo hàng loạt nằm ở QrPageState.Generate
+        private void ProcessQrBatch(string excelPath, string outputFolder, Color color, bool showText, Button btnTao, Label lblProgress)
+        {
+            var state = new QrPageState
+            {
+                owner = this,
+                excelPath = excelPath,
+                outputFolder = outputFolder,
+                currentColor = color,
+                showText = showText,
+                btnTao = btnTao,
+                lblProgress = lblProgress,
+                scale = CreateGraphics().DpiX / 120f
+            };
+            state.Generate(btnTao, EventArgs.Empty);
         }
     }
 }

@@ -68,7 +68,7 @@ namespace ThiepGenerator
         }
         private void BuildTopBar()
         {
-            float scale = DeviceDpi / 120f;
+            float scale = CreateGraphics().DpiX / 120f;
 
             Panel bar = new Panel
             {
@@ -220,7 +220,7 @@ namespace ThiepGenerator
         }
         private Panel BuildNamingPanel()
         {
-            float scale = DeviceDpi / 120f;
+            float scale = CreateGraphics().DpiX / 120f;
             Panel panel = new Panel
             {
                 Dock = DockStyle.Top,
@@ -561,7 +561,7 @@ namespace ThiepGenerator
         }
         private void BuildUI()
         {
-            float scale = DeviceDpi / 120f;
+            float scale = CreateGraphics().DpiX / 120f;
 
             Panel pnlButton = new Panel { Dock = DockStyle.Top, Height = 50 };
 
@@ -1019,7 +1019,7 @@ namespace ThiepGenerator
                 using (var client = new System.Net.Http.HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(5);
-                    var resp = await client.GetAsync("https://cardapi.example//api/thiep/ping");
+                    var resp = await client.GetAsync(Properties.Settings.Default.ApiUrl + "api/thiep/ping");
                     return resp.IsSuccessStatusCode;
                 }
             }

@@ -14,9 +14,11 @@ public class PreviewPanel : UserControl
     Dictionary<string, string>? _fontPaths;
     public void SetFontResources(Dictionary<string, string> fontPaths) => _fontPaths = fontPaths;
 
-    private Font ResolveLayerFont(TextLayer layer, float scale)
+    private Font ResolveLayerFont(TextLayer layer, float scale) => ResolveLayerFont(layer, scale, _fontPaths);
+
+    internal static Font ResolveLayerFont(TextLayer layer, float scale, Dictionary<string, string>? fontPaths)
     {
-        if (_fontPaths != null && _fontPaths.TryGetValue(layer.FontName, out var path))
+        if (fontPaths != null && fontPaths.TryGetValue(layer.FontName, out var path))
         {
             var pfc = new PrivateFontCollection();
             pfc.AddFontFile(path);
@@ -212,40 +214,7 @@ public class PreviewPanel : UserControl
 
         // ===== QR + LABEL =====
         if (_qrBitmap != null)
-        {
-            var pos = ToPanel(QrPosition, scale, dest);
-
-            if (ShowQrText)
-            {
-                int qrW = (int)(QrSize * scale * 0.82f);
-                float fontSize = Math.Max(1, qrW * 0.09f);
-                using var f = new Font("Arial", fontSize, FontStyle.Bold);
-                var textSize = g.MeasureString(_qrLabel, f);
-                int margin = (int)(qrW * 0.05f);
-                int gap = (int)(textSize.Height + margin);
-
-                int contentW = qrW + margin * 2;
-                int contentH = qrW + margin * 2 + gap;
-                int whiteSize = Math.Max(contentW, contentH);
-
-                float whiteX = pos.X - margin;
-                float whiteY = pos.Y - margin;
-                g.FillRectangle(Brushes.White, whiteX, whiteY, whiteSize, whiteSize);
-
-                float qrX = whiteX + (whiteSize - qrW) / 2f;
-                g.DrawImage(_qrBitmap, new RectangleF(qrX, pos.Y, qrW, qrW));
-
-                using var br = new SolidBrush(Color.Black);
-                float textX = whiteX + (whiteSize - textSize.Width) / 2f;
-                float textY = pos.Y + qrW + margin;
-                g.DrawString(_qrLabel, f, br, textX, textY);
-            }
-            else
-            {
-                int size = (int)(QrSize * scale);
-                g.DrawImage(_qrBitmap, new Rectangle((int)pos.X, (int)pos.Y, size, size));
-            }
-        }
+            DrawQr(g, _qrBitmap, _qrLabel, ToPanel(QrPosition, scale, dest), QrSize, scale, ShowQrText);
 
         // ===== LAYERS =====
         var sf = new StringFormat
@@ -286,7 +255,42 @@ public class PreviewPanel : UserControl
         }
     }
 
-    static string ApplyTextCase(string text, int textCase)
+    // QR (và tên mã bên dưới khi showQrText) tại pos, dùng chung cho xem trước và ImageGenerator
+    internal static void DrawQr(Graphics g, Bitmap qrBitmap, string qrLabel, PointF pos, int qrSize, float scale, bool showQrText)
+    {
+        if (showQrText)
+        {
+            int qrW = (int)(qrSize * scale * 0.82f);
+            float fontSize = Math.Max(1, qrW * 0.09f);
+            using var f = new Font("Arial", fontSize, FontStyle.Bold);
+            var textSize = g.MeasureString(qrLabel, f);
+            int margin = (int)(qrW * 0.05f);
+            int gap = (int)(textSize.Height + margin);
+
+            int contentW = qrW + margin * 2;
+            int contentH = qrW + margin * 2 + gap;
+            int whiteSize = Math.Max(contentW, contentH);
+
+            float whiteX = pos.X - margin;
+            float whiteY = pos.Y - margin;
+            g.FillRectangle(Brushes.White, whiteX, whiteY, whiteSize, whiteSize);
+
+            float qrX = whiteX + (whiteSize - qrW) / 2f;
+            g.DrawImage(qrBitmap, new RectangleF(qrX, pos.Y, qrW, qrW));
+
+            using var br = new SolidBrush(Color.Black);
+            float textX = whiteX + (whiteSize - textSize.Width) / 2f;
+            float textY = pos.Y + qrW + margin;
+            g.DrawString(qrLabel, f, br, textX, textY);
+        }
+        else
+        {
+            int size = (int)(qrSize * scale);
+            g.DrawImage(qrBitmap, new Rectangle((int)pos.X, (int)pos.Y, size, size));
+        }
+    }
+
+    internal static string ApplyTextCase(string text, int textCase)
     {
         return textCase switch
         {

@@ -8,14 +8,12 @@ namespace ThiepGenerator
         [STAThread]
         static void Main()
         {
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
             System.Text.Encoding.RegisterProvider(
                 System.Text.CodePagesEncodingProvider.Instance);
 
-            ApplicationConfiguration.Initialize();
             Application.Run(new MainForm());
         }
     }

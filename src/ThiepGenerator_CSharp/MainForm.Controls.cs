@@ -276,7 +276,7 @@ namespace ThiepGenerator
             {
                 using var client = new System.Net.Http.HttpClient();
                 client.Timeout = TimeSpan.FromSeconds(5);
-                var response = await client.GetAsync("https://api.cardservice.example//api/thiep/ping");
+                var response = await client.GetAsync(Properties.Settings.Default.ApiUrl + "api/thiep/ping");
                 return response.IsSuccessStatusCode;
             }
             catch { return false; }

@@ -3,7 +3,6 @@ using System.Reflection;
 using System.Text.Json;
 using System.Drawing.Drawing2D;
 using System.Drawing.Text;
-using Syncfusion.XlsIO;
 using ThiepGenerator;
 using ClosedXML.Excel;
 using ZXing;

@@ -1,0 +1,7 @@
+namespace ThiepGenerator
+{
+    public class ThiepListResponse : ApiResponse
+    {
+        public List<ThiepItem>? Data { get; set; }
+    }
+}

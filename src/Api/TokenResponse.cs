@@ -1,0 +1,7 @@
+namespace ThiepGenerator
+{
+    public class TokenResponse : ApiResponse
+    {
+        public int Token { get; set; }
+    }
+}
