@@ -1,0 +1,72 @@
+using System.Reflection;
+
+namespace ThiepGenerator.Tests;
+
+// Answers the program's modal dialogs as a user would: each step is tried on the topmost dialog from a
+// WinForms timer (which also ticks inside modal loops) and is used up once it returns true.
+public sealed class Dialogs : IDisposable
+{
+    private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
+    private readonly Queue<Func<Form, bool>> _steps;
+    private readonly HashSet<Form> _seen = new();
+    private bool _busy;
+    private DateTime _stuckSince = DateTime.MaxValue;
+
+    // Caption and text of every dialog that came up, in order
+    public List<string> Seen { get; } = new();
+
+    public Dialogs(params Func<Form, bool>[] steps)
+    {
+        _steps = new Queue<Func<Form, bool>>(steps);
+        _timer.Tick += Tick;
+        _timer.Start();
+    }
+
+    public bool Done => _steps.Count == 0;
+
+    public void Dispose() => _timer.Dispose();
+
+    public static string Text(Form form) =>
+        form.Text + ": " + (form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form)
+            ?? string.Join(" ", Ui.All<Label>(form).Select(l => l.Text)));
+
+    // A MessageBox whose caption or text holds `part`, answered with `answer`
+    public static Func<Form, bool> Message(string part, DialogResult answer = DialogResult.OK) =>
+        f => f.GetType().Name == "MessageBoxForm" && Text(f).Contains(part) && Close(f, answer);
+
+    // An open/save file dialog or a folder dialog, given `path`
+    public static Func<Form, bool> File(string path) => f =>
+    {
+        if (f.GetType().Name != "DialogForm") return false;
+        var owner = f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
+        if (owner is FolderBrowserDialog folder) folder.SelectedPath = path;
+        else f.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
+        f.Controls.OfType<Button>().First(b => b.Text is "Open" or "Save" or "OK").PerformClick();
+        return true;
+    };
+
+    public static bool Close(Form form, DialogResult answer)
+    {
+        form.DialogResult = answer;
+        return true;
+    }
+
+    private void Tick(object? sender, EventArgs e)
+    {
+        if (_busy) return;
+        _busy = true;
+        try
+        {
+            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.IsDisposed);
+            if (top == null) return;
+            if (_seen.Add(top)) { Seen.Add(Text(top)); _stuckSince = DateTime.Now; }
+            if (_steps.Count > 0 && _steps.Peek()(top)) { _steps.Dequeue(); _stuckSince = DateTime.Now; }
+            else if (DateTime.Now - _stuckSince > TimeSpan.FromSeconds(10) && top is not LoadingForm)
+            {
+                Seen.Add("(không trả lời được) " + Text(top));
+                top.Close();
+            }
+        }
+        finally { _busy = false; }
+    }
+}
