@@ -9,6 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Threading;
 
@@ -80,7 +81,7 @@ namespace CardApi
                 ctx.Response.StatusCode = 500;
                 reply = new { Success = false, Message = ex.Message };
             }
-            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(reply);
+            byte[] bytes = JsonSerializer.SerializeToUtf8Bytes(reply, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
             ctx.Response.ContentType = "application/json; charset=utf-8";
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
