@@ -48,6 +48,8 @@ public sealed class ServerFixture : IDisposable
     public string MailedCode(string email) =>
         Regex.Matches(_console.ToString(), Regex.Escape(email) + @": mã xác nhận (\d{6})").Cast<Match>().Last().Groups[1].Value;
 
+    public string Get(string path) => Http.GetStringAsync(Url + path).Result;
+
     public string Post(string path, string json) =>
         Http.PostAsync(Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result.Content.ReadAsStringAsync().Result;
 
