@@ -27,6 +27,16 @@ public class StartTests(ServerFixture api)
         finally { api.UseServer(); }
     }
 
+    [Fact]
+    public void The_programs_config_file_loads_with_its_server_address()
+    {
+        var map = new System.Configuration.ExeConfigurationFileMap { ExeConfigFilename = typeof(MainForm).Assembly.Location + ".config" };
+        var config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(map, System.Configuration.ConfigurationUserLevel.None);
+        var settings = (System.Configuration.ClientSettingsSection)config.GetSection("applicationSettings/ThiepGenerator.Properties.Settings");
+
+        Assert.Equal("https://api.cardservice.example/", settings.Settings.Get("ApiUrl").Value.ValueXml.InnerText);
+    }
+
     [Theory]
     [InlineData("2.3", "2.3", "update")]
     [InlineData("2.3", "2.2", "link")]
