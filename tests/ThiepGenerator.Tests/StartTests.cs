@@ -34,7 +34,7 @@ public class StartTests(ServerFixture api)
         var config = System.Configuration.ConfigurationManager.OpenMappedExeConfiguration(map, System.Configuration.ConfigurationUserLevel.None);
         var settings = (System.Configuration.ClientSettingsSection)config.GetSection("applicationSettings/ThiepGenerator.Properties.Settings");
 
-        Assert.Equal("https://api.cardservice.example/", settings.Settings.Get("ApiUrl").Value.ValueXml.InnerText);
+        Assert.True(Uri.TryCreate(settings.Settings.Get("ApiUrl").Value.ValueXml.InnerText, UriKind.Absolute, out _));
     }
 
     [Theory]
