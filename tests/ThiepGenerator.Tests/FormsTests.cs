@@ -22,15 +22,14 @@ public class FormsTests(ServerFixture api)
     }
 
     [Fact]
-    public void Log_calls_never_throw_when_nothing_listens_but_server_calls_do()
+    public async Task Log_calls_never_throw_when_nothing_listens_but_server_calls_do()
     {
         ServerFixture.PointAt($"http://127.0.0.1:{ServerFixture.FreePort()}/");
         try
         {
-            ApiClient.LogThaoTacAsync("Chuyển qua Tab: Liên hệ").Wait();
-            ApiClient.LogActionAsync("Hết token", "Dòng 1").Wait();
-            var error = Assert.Throws<AggregateException>(() => ApiClient.GetAsync<TokenResponse>("api/thiep/getToken?idUser=1").Wait());
-            Assert.IsType<HttpRequestException>(error.InnerException);
+            await ApiClient.LogThaoTacAsync("Chuyển qua Tab: Liên hệ");
+            await ApiClient.LogActionAsync("Hết token", "Dòng 1");
+            await Assert.ThrowsAsync<HttpRequestException>(() => ApiClient.GetAsync<TokenResponse>("api/thiep/getToken?idUser=1"));
         }
         finally { api.UseServer(); }
     }

@@ -3,7 +3,7 @@ using System.ComponentModel;
 namespace ThiepGenerator.Tests;
 
 [Collection("app")]
-public class QrToolTests(ServerFixture api)
+public class QrToolTests
 {
     private readonly string _folder = Files.NewFolder();
 
