@@ -34,16 +34,28 @@ public sealed class Dialogs : IDisposable
     public static Func<Form, bool> Message(string part, DialogResult answer = DialogResult.OK) =>
         f => f.GetType().Name == "MessageBoxForm" && Text(f).Contains(part) && Close(f, answer);
 
+    // A colour dialog, given `color`
+    public static Func<Form, bool> Colour(Color color) => f =>
+    {
+        if (Owner(f) is not ColorDialog dialog) return false;
+        dialog.Color = color;
+        f.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
+        return true;
+    };
+
     // An open/save file dialog or a folder dialog, given `path`
     public static Func<Form, bool> File(string path) => f =>
     {
-        if (f.GetType().Name != "DialogForm") return false;
-        var owner = f.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(f);
+        var owner = Owner(f);
+        if (owner is not (FileDialog or FolderBrowserDialog)) return false;
         if (owner is FolderBrowserDialog folder) folder.SelectedPath = path;
         else f.Controls.OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle != ComboBoxStyle.DropDownList).Text = path;
         f.Controls.OfType<Button>().First(b => b.Text is "Open" or "Save" or "OK").PerformClick();
         return true;
     };
+
+    private static object? Owner(Form form) =>
+        form.GetType().Name == "DialogForm" ? form.GetType().GetField("owner", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form) : null;
 
     public static bool Close(Form form, DialogResult answer)
     {

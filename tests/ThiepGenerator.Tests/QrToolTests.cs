@@ -74,7 +74,7 @@ public class QrToolTests
         var path = Path.Combine(_folder, "qr.png");
         Ui.Run(() =>
         {
-            using var dialogs = new Dialogs(Dialogs.File(path), Dialogs.Message("Đã lưu QR Code!"));
+            using var dialogs = new Dialogs(Dialogs.Colour(Color.Red), Dialogs.File(path), Dialogs.Message("Đã lưu QR Code!"));
             using var main = Ui.OpenMain();
             var page = Tool(main, "Tạo QR Code");
             var input = Ui.All<TextBox>(page).Single();
@@ -98,6 +98,10 @@ public class QrToolTests
             Ui.Find<Button>(page, "Website").PerformClick();
             input.Text = "https://thiep.example/moi";
             create.PerformClick();
+            Ui.All<Button>(page).Single(b => b.Text == "" && b.Parent == input.Parent).PerformClick();
+            var diagonal = Enumerable.Range(0, 300).Select(i => ((Bitmap)preview.Image!).GetPixel(i, i).ToArgb()).ToList();
+            Assert.Contains(Color.Red.ToArgb(), diagonal);
+            Assert.DoesNotContain(Color.Black.ToArgb(), diagonal);
             Assert.Throws<Win32Exception>(() => Ui.Find<Button>(page, "Tải về").PerformClick());
             Assert.Equal("https://thiep.example/moi", Files.Qr(path)?.Text);
         });
