@@ -218,7 +218,7 @@ namespace CardApi
         private void Mail(User user)
         {
             user.Code = _random.Next(0, 1000000).ToString("D6");
-            _log.WriteLine($"[mail] {user.Email}: mã xác nhận {user.Code}");
+            _log.WriteLine($"[mail] {user.Email}: mã xác nhận {user.Code} (idUser {user.Id})");
         }
 
         private static JsonElement? Prop(JsonElement obj, string name)
