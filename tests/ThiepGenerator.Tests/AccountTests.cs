@@ -50,7 +50,7 @@ public class AccountTests(ServerFixture api)
             using var main = Ui.OpenMain();
             using var dialogs = new Dialogs(
                 On<LoginForm>(f => Fill(f, email, "matkhau", "btnDangKy")),
-                On<OtpForm>(f => { Ui.Click(f, "btnGuiLai"); return true; }),
+                On<OtpForm>(Resend),
                 On<OtpForm>(f => Error(f) == "Đã gửi lại mã về " + email && Ui.Get<Button>(f, "btnGuiLai").Enabled && Resend(f)),
                 On<OtpForm>(f => Error(f).StartsWith("Vui lòng chờ") && Confirm(f, api.MailedCode(email))),
                 Dialogs.Message("Đăng ký thành công!"));
