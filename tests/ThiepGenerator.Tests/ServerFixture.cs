@@ -18,6 +18,9 @@ public sealed class ServerFixture : IDisposable
 
     public ServerFixture()
     {
+        // The program's application data (added fonts, saved settings) goes to a temporary folder, not the user's own
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Files.NewFolder());
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Files.NewFolder());
         Url = Start(out var server, "2.2", "2.2", TextWriter.Synchronized(_console));
         Server = server;
         UseServer();
