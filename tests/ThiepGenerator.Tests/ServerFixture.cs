@@ -1,6 +1,8 @@
+using System.Configuration;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using CardApi;
@@ -21,6 +23,7 @@ public sealed class ServerFixture : IDisposable
         // The program's application data (added fonts, saved settings) goes to a temporary folder, not the user's own
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Files.NewFolder());
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Files.NewFolder());
+        UseProgramConfig();
         Url = Start(out var server, "2.2", "2.2", TextWriter.Synchronized(_console));
         Server = server;
         UseServer();
@@ -41,6 +44,18 @@ public sealed class ServerFixture : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
         return port;
+    }
+
+    // Mono's settings provider reads the entry assembly's config, which a test process does not have:
+    // point it at the program's own (ThiepGenerator.exe.config, built from src/App.config)
+    private static void UseProgramConfig()
+    {
+        const BindingFlags inside = BindingFlags.Instance | BindingFlags.NonPublic;
+        var provider = Settings.Default.Providers.Cast<SettingsProvider>().Single();
+        var impl = provider.GetType().GetField("impl", inside)!.GetValue(provider);
+        impl.GetType().GetMethod("CreateExeMap", inside)!.Invoke(impl, null);
+        var map = (ExeConfigurationFileMap)impl.GetType().GetField("exeMapCurrent", inside)!.GetValue(impl);
+        map.ExeConfigFilename = typeof(MainForm).Assembly.Location + ".config";
     }
 
     public static void PointAt(string url) => Settings.Default["ApiUrl"] = url;
