@@ -268,7 +268,7 @@ namespace ThiepGenerator
                 using (LoadingForm loading = new LoadingForm("Đang import Excel, vui lòng chờ..."))
                 {
                     var task = ImportExcelAsync(dlg.FileName, loading);
-                    loading.ShowDialog(this);
+                    if (!task.IsCompleted) loading.ShowDialog(this);
                     await task;
                 }
             }

@@ -341,7 +341,7 @@ namespace ThiepGenerator
 
             using var loading = new LoadingForm("Đang import Excel, vui lòng chờ...");
             var importTask = ImportExcelAsync(dlg.FileName, loading);
-            loading.ShowDialog(this);
+            if (!importTask.IsCompleted) loading.ShowDialog(this);
             await importTask;
         }
 

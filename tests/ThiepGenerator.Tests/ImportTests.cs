@@ -63,6 +63,32 @@ public class ImportTests(ServerFixture api)
         Assert.DoesNotContain("A01", api.Get($"api/thiep/getThiep?idUser={user.Id}"));
     }
 
+    [Theory]
+    [InlineData("Tạo thiệp")]
+    [InlineData("Xuất thiệp")]
+    public void Refused_imports_leave_the_main_window_usable(string tab)
+    {
+        var user = api.NewUser(points: 5);
+        var excel = Files.Excel(new[] { "A01", "An" }, new[] { "A01", "Bình" });
+        Ui.Run(() =>
+        {
+            api.LogIn(user, 5);
+            using var main = Ui.OpenMain();
+            Ui.Get<ComboBox>(main, "cmbFieldCount").SelectedItem = 1;
+            Ui.Select(main, tab);
+            var import = tab == "Tạo thiệp" ? Ui.Get<Button>(main, "btnExcel") : Ui.Find<Button>(Ui.Get<ThiepListPanel>(main, "_thiepListPanel"), "Import Excel");
+            for (int i = 0; i < 5; i++)
+            {
+                using var dialogs = new Dialogs(Dialogs.File(excel), Dialogs.Message("Trùng mã trong Excel"));
+                import.PerformClick();
+                Ui.WaitFor(() => dialogs.Done);
+                Ui.Pump(200);
+                Assert.True(main.Enabled);
+                Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is LoadingForm);
+            }
+        });
+    }
+
     [Fact]
     public void Export_tab_import_refuses_without_points_then_lists_the_rows()
     {
