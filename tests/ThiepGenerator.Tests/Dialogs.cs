@@ -2,14 +2,17 @@ using System.Reflection;
 
 namespace ThiepGenerator.Tests;
 
-// Answers the program's modal dialogs as a user would: each step is tried on the topmost dialog from a
-// WinForms timer (which also ticks inside modal loops) and is used up once it returns true.
+// Answers the program's modal dialogs as a user would: a WinForms timer (which also ticks inside modal loops)
+// posts each try to the message loop, where a user's click comes from; Mono's timer does not tick again while its
+// own tick runs. Each step is tried on the topmost dialog and is used up once it returns true. A step is taken off
+// while it runs: when its own click opens the next modal dialog, that dialog's loop goes on with the next step.
 public sealed class Dialogs : IDisposable
 {
     private readonly System.Windows.Forms.Timer _timer = new() { Interval = 50 };
-    private readonly Queue<Func<Form, bool>> _steps;
+    private readonly List<Func<Form, bool>> _steps;
     private readonly HashSet<Form> _seen = new();
-    private bool _busy;
+    private readonly SynchronizationContext _context = SynchronizationContext.Current!;
+    private bool _posted;
     private DateTime _stuckSince = DateTime.MaxValue;
 
     // Caption and text of every dialog that came up, in order
@@ -17,14 +20,18 @@ public sealed class Dialogs : IDisposable
 
     public Dialogs(params Func<Form, bool>[] steps)
     {
-        _steps = new Queue<Func<Form, bool>>(steps);
+        _steps = new List<Func<Form, bool>>(steps);
         _timer.Tick += Tick;
         _timer.Start();
     }
 
     public bool Done => _steps.Count == 0;
 
-    public void Dispose() => _timer.Dispose();
+    public void Dispose()
+    {
+        _timer.Stop();
+        _timer.Dispose();
+    }
 
     public static string Text(Form form) =>
         form.Text + ": " + (form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form)
@@ -65,20 +72,27 @@ public sealed class Dialogs : IDisposable
 
     private void Tick(object? sender, EventArgs e)
     {
-        if (_busy) return;
-        _busy = true;
-        try
+        if (_posted) return;
+        _posted = true;
+        _context.Post(_ => { _posted = false; if (_timer.Enabled) Answer(); }, null);
+    }
+
+    private void Answer()
+    {
+        var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.IsDisposed);
+        if (top == null) return;
+        if (_seen.Add(top)) { Seen.Add(Text(top)); _stuckSince = DateTime.Now; }
+        if (_steps.Count > 0)
         {
-            var top = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal && f.Visible && !f.IsDisposed);
-            if (top == null) return;
-            if (_seen.Add(top)) { Seen.Add(Text(top)); _stuckSince = DateTime.Now; }
-            if (_steps.Count > 0 && _steps.Peek()(top)) { _steps.Dequeue(); _stuckSince = DateTime.Now; }
-            else if (DateTime.Now - _stuckSince > TimeSpan.FromSeconds(10) && top is not LoadingForm)
-            {
-                Seen.Add("(không trả lời được) " + Text(top));
-                top.Close();
-            }
+            var step = _steps[0];
+            _steps.RemoveAt(0);
+            if (step(top)) { _stuckSince = DateTime.Now; return; }
+            _steps.Insert(0, step);
         }
-        finally { _busy = false; }
+        if (DateTime.Now - _stuckSince > TimeSpan.FromSeconds(10) && top is not LoadingForm)
+        {
+            Seen.Add("(không trả lời được) " + Text(top));
+            top.Close();
+        }
     }
 }
