@@ -4,6 +4,7 @@
 // POST api/test/setToken {idUser, token} sets them (the program never calls it).
 // Start: mono CardApi.exe http://127.0.0.1:PORT/ [latestVersion] [minimumVersion]
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -28,8 +29,9 @@ namespace CardApi
         private readonly Random _random = new();
         private long _nextId = 1;
 
-        public List<string> Logs { get; } = new();
-        public List<string> Requests { get; } = new();
+        // Read by the tests while requests come in
+        public ConcurrentQueue<string> Logs { get; } = new();
+        public ConcurrentQueue<string> Requests { get; } = new();
 
         public CardServer(string prefix, string latestVersion = "2.2", string minimumVersion = "2.2", TextWriter? log = null)
         {
@@ -72,7 +74,7 @@ namespace CardApi
                 using var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(body) ? "{}" : body);
                 lock (_users)
                 {
-                    Requests.Add(path);
+                    Requests.Enqueue(path);
                     reply = Answer(path, ctx.Request.QueryString, doc.RootElement);
                 }
             }
@@ -199,7 +201,7 @@ namespace CardApi
                 case "api/thiep/logThaoTac":
                 case "api/thiep/logAction":
                     string line = path + " " + string.Join(", ", body.EnumerateObject().Select(p => p.Name + "=" + p.Value));
-                    Logs.Add(line);
+                    Logs.Enqueue(line);
                     _log.WriteLine("[log] " + line);
                     return Ok;
                 case "api/test/setToken":

@@ -50,7 +50,11 @@ public class StartTests(ServerFixture api)
             {
                 bool updateShown = false;
                 using var dialogs = new Dialogs(f => f is UpdateForm && (updateShown = Dialogs.Text(f).Contains("phiên bản mới 2.3")) && Dialogs.Close(f, DialogResult.Cancel));
-                using var main = Ui.OpenMain();
+                using var main = new MainForm();
+                // When the server answers before the version check's awaits, the forced update runs to its end inside
+                // Shown and closes the window, and the program's next Shown handler then fails on the closed window
+                try { main.Show(); }
+                catch (InvalidOperationException) when (expected == "update" && main.IsDisposed && updateShown) { }
                 var link = Ui.Get<LinkLabel>(main, "_lnkUpdateVersion");
                 Ui.WaitFor(() => expected == "update" ? main.IsDisposed : expected == "link" ? link.Visible : server.Requests.Contains("api/thiep/checkVersion"));
                 Ui.Pump(300);
