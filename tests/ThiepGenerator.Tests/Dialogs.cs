@@ -27,11 +27,7 @@ public sealed class Dialogs : IDisposable
 
     public bool Done => _steps.Count == 0;
 
-    public void Dispose()
-    {
-        _timer.Stop();
-        _timer.Dispose();
-    }
+    public void Dispose() => _timer.Dispose();
 
     public static string Text(Form form) =>
         form.Text + ": " + (form.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(form)
