@@ -15,7 +15,13 @@ public static class Ui
     {
         var thread = new Thread(() =>
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try { SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext()); }
+            catch (Exception e)
+            {
+                // No test can run without this thread (no display, for one): end the run at once with the reason
+                Console.Error.WriteLine(e);
+                Environment.Exit(1);
+            }
             foreach (var action in Work.GetConsumingEnumerable()) action();
         }) { IsBackground = true };
         thread.SetApartmentState(ApartmentState.STA);
