@@ -53,7 +53,8 @@ namespace ThiepGenerator
 
         private void BuildQrBatchTool(TabPage tab)
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
             var pageScroll = new Panel
             {
                 Dock = DockStyle.Fill,
@@ -242,6 +243,8 @@ namespace ThiepGenerator
         // Nút "TẠO QR CODE": việc tạo hàng loạt nằm ở QrPageState.Generate
         private void ProcessQrBatch(string excelPath, string outputFolder, Color color, bool showText, Button btnTao, Label lblProgress)
         {
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
             var state = new QrPageState
             {
                 owner = this,
@@ -251,7 +254,7 @@ namespace ThiepGenerator
                 showText = showText,
                 btnTao = btnTao,
                 lblProgress = lblProgress,
-                scale = CreateGraphics().DpiX / 120f
+                scale = scale
             };
             state.Generate(btnTao, EventArgs.Empty);
         }

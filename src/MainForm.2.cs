@@ -23,17 +23,18 @@ namespace ThiepGenerator
             try
             {
                 var layerSnap = _textLayers.Select(l => l.Clone()).ToList();
-                var bgCopy = new Bitmap(_background);
+                using var bgCopy = new Bitmap(_background);
                 var qrPos = preview.QrPosition;
                 var qrSize = (int)nudQrSize.Value;
                 var useQr = chkShowQr.Checked;
                 var showQrText = cmbQrStyle?.SelectedIndex == 1;
+                var qrText = useQr ? txtNoiDung.Text : "";
                 string tempPath = Path.Combine(_outputFolder, $"preview_thiep_{Guid.NewGuid()}.jpg");
 
                 await Task.Run(() =>
                 {
                     ImageGenerator.GenerateOne(bgCopy,
-                        useQr ? txtNoiDung.Text : "",
+                        qrText,
                         qrPos, qrSize, layerSnap, tempPath, _privateFonts,
                         showQrText, _fontNameToPath);
                     bgCopy.Dispose();

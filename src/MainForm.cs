@@ -211,7 +211,11 @@ namespace ThiepGenerator
                         lblExcelInfo.Text = $"{_excelData.Count} dòng mới";
                         lblExcelInfo.ForeColor = Color.Green;
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        lblExcelInfo.Text = "Lỗi đọc Excel: " + ex.Message;
+                        lblExcelInfo.ForeColor = Color.Red;
+                    }
                 }
             };
 
@@ -246,7 +250,8 @@ namespace ThiepGenerator
             preview.LayerDoubleClicked += (s, idx) =>
             {
                 if (idx < 0 || idx >= _textLayers.Count) return;
-                float scale = CreateGraphics().DpiX / 120f;
+                float scale;
+                using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
                 int Dpi(int v) => (int)(v * scale);
                 using var edit = new System.Windows.Forms.Form
                 {
@@ -339,7 +344,7 @@ namespace ThiepGenerator
                     _textLayers[i].Position = new PointF(100f, 200 + i * 120);
                 // Reset QR về góc phải trên
                 if (_background is not null)
-                    preview.QrPosition = new PointF(_background.Width - preview.QrSize - 20, 20f);
+                    preview.QrPosition = new PointF(_background.Width - 260 - 20, 20f);
                 else
                     preview.QrPosition = new PointF(50f, 50f);
                 preview.QrSize = 260;
@@ -428,7 +433,8 @@ namespace ThiepGenerator
             _mainTabControl = tabControl;
 
             // DPI-aware scaling
-            float dpiScale = this.CreateGraphics().DpiX / 120f;
+            float dpiScale;
+            using (Graphics g = CreateGraphics()) dpiScale = g.DpiX / 120f;
             float emailFont = 9f / dpiScale;
             float smallFont = 8f / dpiScale;
 

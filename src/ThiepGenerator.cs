@@ -46,7 +46,8 @@ namespace ThiepGenerator
 
         private void BuildQrGeneratorTool(TabPage tab)
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             TableLayoutPanel root = new TableLayoutPanel
             {
@@ -167,7 +168,7 @@ namespace ThiepGenerator
 
             onlyQr.Image = writer.Write("QRCode");
 
-            Bitmap textQrBmp = writer.Write("QRCode");
+            using Bitmap textQrBmp = writer.Write("QRCode");
 
             Bitmap combined = new Bitmap(
                 textQrBmp.Width,
@@ -336,7 +337,7 @@ namespace ThiepGenerator
                     if (currentType == "phone")
                     {
                         string pattern =
-                            @"^(0[3|5|7|8|9])[0-9]{8}$";
+                            @"^(0[35789])[0-9]{8}$";
 
                         if (!Regex.IsMatch(value, pattern))
                         {
@@ -411,6 +412,7 @@ namespace ThiepGenerator
                                     sf);
                             }
                         }
+                        qrBmp.Dispose();
                     }
                     else
                     {
@@ -432,14 +434,15 @@ namespace ThiepGenerator
                     }
 
                     currentQr?.Dispose();
-                    currentQr?.Dispose();
+                    picPreview.Image?.Dispose();
 
                     currentQr = (Bitmap)result.Clone();
 
                     picPreview.Image = result;
                 }
-                catch
+                catch (Exception ex)
                 {
+                    MessageBox.Show("Lỗi tạo QR Code:\n" + ex.Message);
                 }
             };
 

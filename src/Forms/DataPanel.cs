@@ -10,7 +10,8 @@ namespace ThiepGenerator
 
         public DataPanel()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             var bar = new Panel { Dock = DockStyle.Top, Height = 50, BackColor = Color.WhiteSmoke };
             var btnExcel = new Button

@@ -7,7 +7,8 @@ namespace ThiepGenerator
 
         public LoadingForm(string message)
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             this.Text = "Đang xử lý";
             this.BackColor = Color.White;

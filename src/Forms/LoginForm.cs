@@ -11,7 +11,8 @@ namespace ThiepGenerator
 
         public LoginForm()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             this.Text = "Đăng nhập";
             this.BackColor = Color.White;

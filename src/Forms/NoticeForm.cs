@@ -5,7 +5,8 @@ namespace ThiepGenerator
     {
         public NoticeForm(string title, string message, string okText)
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             this.Text = title;
             this.BackColor = Color.White;

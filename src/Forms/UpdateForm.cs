@@ -7,7 +7,8 @@ namespace ThiepGenerator
     {
         public UpdateForm(string latestVersion, string? linkUpdate)
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             this.Text = "Cập nhật phần mềm";
             this.BackColor = Color.White;

@@ -68,7 +68,8 @@ namespace ThiepGenerator
         }
         private void BuildTopBar()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             Panel bar = new Panel
             {
@@ -191,6 +192,7 @@ namespace ThiepGenerator
             pnlUser.Anchor = AnchorStyles.Top | AnchorStyles.Right;
             pnlUser.Location = new Point(bar.ClientSize.Width - pnlUser.Width - 8, 2);
             pnlUser.BackColor = Color.White;
+            Size regionSize = Size.Empty;
             pnlUser.Paint += (s, e) =>
             {
                 e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
@@ -200,7 +202,13 @@ namespace ThiepGenerator
                 using (System.Drawing.Drawing2D.GraphicsPath path = CreateRoundedRect(rect, 8))
                 using (Pen pen = new Pen(Color.FromArgb(180, 210, 255), 2))
                 {
-                    pnlUser.Region = new Region(path);
+                    // Chỉ đặt lại vùng bo góc khi đổi kích thước (đặt vùng làm panel vẽ lại)
+                    if (pnlUser.Size != regionSize)
+                    {
+                        regionSize = pnlUser.Size;
+                        pnlUser.Region?.Dispose();
+                        pnlUser.Region = new Region(path);
+                    }
                     e.Graphics.DrawPath(pen, path);
                 }
             };
@@ -220,7 +228,8 @@ namespace ThiepGenerator
         }
         private Panel BuildNamingPanel()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
             Panel panel = new Panel
             {
                 Dock = DockStyle.Top,
@@ -454,6 +463,7 @@ namespace ThiepGenerator
             RebuildGridColumns();
             RebuildNamingCombos();
 
+            _thiepIds = new System.Collections.Generic.List<long>();
             _rowStatus = new System.Collections.Generic.List<int>();
             foreach (string[] _ in dataRows)
                 _rowStatus.Add(StatusPending);
@@ -561,7 +571,8 @@ namespace ThiepGenerator
         }
         private void BuildUI()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             Panel pnlButton = new Panel { Dock = DockStyle.Top, Height = 50 };
 
@@ -1064,6 +1075,7 @@ namespace ThiepGenerator
             if (tokenConLai <= 0)
             {
                 await ApiClient.LogActionAsync("Hết token", $"Dòng {index}: không đủ token để tạo thiệp");
+                MessageBox.Show("Hết token, không thể tạo thiệp!", "Hết token", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
 
@@ -1085,7 +1097,7 @@ namespace ThiepGenerator
                 string outPath = GetOutPath(row, ma, _chkUseMa.Checked, _cmbName1.SelectedIndex, _cmbName2.SelectedIndex);
 
                 string rowQrText = _useQr ? ma : "";
-                System.Drawing.Bitmap bgCopy = new System.Drawing.Bitmap(_background);
+                using System.Drawing.Bitmap bgCopy = new System.Drawing.Bitmap(_background);
                 System.Drawing.PointF qrPos = _qrPosition;
                 int qrSize = _qrSize;
                 System.Drawing.Text.PrivateFontCollection? privateFonts = _privateFonts;
@@ -1378,23 +1390,17 @@ namespace ThiepGenerator
 
             long idThiep = _thiepIds[dataIndex];
 
-            try
-            {
-                ApiResponse? resp = await ApiClient.PostAsync<ApiResponse>(
-                    "api/thiep/insertDonLe",
-                    new { idUser = SessionManager.IdUser, idThiep = idThiep });
+            // Lỗi mạng/máy chủ ném lên người gọi: dòng được đánh dấu lỗi (không báo nhầm là hết token)
+            ApiResponse? resp = await ApiClient.PostAsync<ApiResponse>(
+                "api/thiep/insertDonLe",
+                new { idUser = SessionManager.IdUser, idThiep = idThiep });
 
-                if (resp?.Success != true) return false;
+            if (resp?.Success != true) return false;
 
-                await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
-                    new { idThiep = idThiep, trangThai = 1 });
+            await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
+                new { idThiep = idThiep, trangThai = 1 });
 
-                return true;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return true;
         }
 
         private async Task<int> GetTokenConLaiAsync()

@@ -256,13 +256,14 @@ public partial class MainForm : Form
                                 g.Clear(Color.White);
                                 g.DrawImage(qr, 0, 0);
                                 using var font = new Font("Segoe UI", 40f / scale, FontStyle.Bold);
+                                using var format = new StringFormat
+                                {
+                                    Alignment = StringAlignment.Center,
+                                    LineAlignment = StringAlignment.Center
+                                };
                                 g.DrawString(content, font, Brushes.Black,
                                     new RectangleF(0f, qr.Height - 30, result.Width, textHeight),
-                                    new StringFormat
-                                    {
-                                        Alignment = StringAlignment.Center,
-                                        LineAlignment = StringAlignment.Center
-                                    });
+                                    format);
                             }
                             else
                             {

@@ -29,7 +29,8 @@ namespace ThiepGenerator
 
         private void BuildQrReaderTool(TabPage tab)
         {
-            float inch = this.CreateGraphics().DpiX / 120f;
+            float inch;
+            using (Graphics g = CreateGraphics()) inch = g.DpiX / 120f;
 
             Panel scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.FromArgb(248, 248, 252) };
             Panel card = new Panel
@@ -246,6 +247,7 @@ namespace ThiepGenerator
                     if (imageFiles.Count == 0) { MessageBox.Show("Không có file ảnh nào trong thư mục."); return; }
 
                     resultGrid.Rows.Clear();
+                    btnDoc.Enabled = btnChonFolder.Enabled = false; // DoEvents bên dưới: không cho bấm lại giữa chừng
                     int success = 0, failed = 0;
                     lblProgress.Text = $"Tìm thấy {imageFiles.Count} hình — đang xử lý...";
 
@@ -287,6 +289,7 @@ namespace ThiepGenerator
                     }
 
                     lblProgress.Text = $"✔ {success} thành công  |  ✘ {failed} lỗi";
+                    btnDoc.Enabled = btnChonFolder.Enabled = true;
                 };
 
                     // OnExport

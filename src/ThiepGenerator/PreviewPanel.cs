@@ -20,13 +20,23 @@ public class PreviewPanel : UserControl
     {
         if (fontPaths != null && fontPaths.TryGetValue(layer.FontName, out var path))
         {
-            var pfc = new PrivateFontCollection();
-            pfc.AddFontFile(path);
-            var font = new Font(pfc.Families[0], layer.FontSize, layer.FontStyle);
+            // Một bộ font cho mỗi file, giữ suốt chương trình và dùng lại ở mọi lần vẽ
+            PrivateFontCollection? pfc;
+            lock (FontFiles)
+                if (!FontFiles.TryGetValue(path, out pfc))
+                {
+                    pfc = new PrivateFontCollection();
+                    pfc.AddFontFile(path);
+                    FontFiles[path] = pfc;
+                }
+            using var font = new Font(pfc.Families[0], layer.FontSize, layer.FontStyle);
             return ScaleFont(font, scale);
         }
-        return ScaleFont(layer.GetFont(), scale);
+        using var layerFont = layer.GetFont();
+        return ScaleFont(layerFont, scale);
     }
+
+    static readonly Dictionary<string, PrivateFontCollection> FontFiles = new();
 
     public bool ShowQrText { get; set; }
     // ===== DATA =====
@@ -87,6 +97,8 @@ public class PreviewPanel : UserControl
     {
         _layers.Clear();
         _layers.AddRange(layers);
+        if (_selectedIndex != 99 && _selectedIndex >= _layers.Count)
+            _selectedIndex = -1;
         Invalidate();
     }
 
@@ -148,8 +160,8 @@ public class PreviewPanel : UserControl
         for (int i = 0; i < _layers.Count; i++)
         {
             var lp = ToPanel(_layers[i].Position, scale, dest);
-            using var f = ScaleFont(_layers[i].GetFont(), scale);
-            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : _layers[i].Text;
+            using var f = ResolveLayerFont(_layers[i], scale);
+            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : ApplyTextCase(_layers[i].Text, _layers[i].TextCase);
             var sz = g.MeasureString(txt, f);
             var r = new RectangleF(lp.X - sz.Width / 2, lp.Y - sz.Height / 2,
                                    sz.Width, sz.Height);
@@ -171,8 +183,8 @@ public class PreviewPanel : UserControl
         for (int i = 0; i < _layers.Count; i++)
         {
             var lp = ToPanel(_layers[i].Position, scale, dest);
-            using var f = ScaleFont(_layers[i].GetFont(), scale);
-            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : _layers[i].Text;
+            using var f = ResolveLayerFont(_layers[i], scale);
+            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : ApplyTextCase(_layers[i].Text, _layers[i].TextCase);
             var sz = g.MeasureString(txt, f);
             var r = new RectangleF(lp.X - sz.Width / 2, lp.Y - sz.Height / 2, sz.Width, sz.Height);
             if (r.Contains(location))
@@ -217,7 +229,7 @@ public class PreviewPanel : UserControl
             DrawQr(g, _qrBitmap, _qrLabel, ToPanel(QrPosition, scale, dest), QrSize, scale, ShowQrText);
 
         // ===== LAYERS =====
-        var sf = new StringFormat
+        using var sf = new StringFormat
         {
             Alignment = StringAlignment.Center,
             LineAlignment = StringAlignment.Center
@@ -347,8 +359,8 @@ public class PreviewPanel : UserControl
         for (int i = 0; i < _layers.Count; i++)
         {
             var lp = ToPanel(_layers[i].Position, scale, dest);
-            using var f = ScaleFont(_layers[i].GetFont(), scale);
-            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : _layers[i].Text;
+            using var f = ResolveLayerFont(_layers[i], scale);
+            string txt = string.IsNullOrEmpty(_layers[i].Text) ? $"[ Text {i + 1} ]" : ApplyTextCase(_layers[i].Text, _layers[i].TextCase);
             var sz = g.MeasureString(txt, f);
             var textRect = new RectangleF(lp.X - sz.Width / 2f,
                                            lp.Y - sz.Height / 2f,
@@ -372,6 +384,7 @@ public class PreviewPanel : UserControl
         }
 
         _dragIndex = -1;
+        _selectedIndex = -1;
         DragIndexChanged?.Invoke(this, _dragIndex);
     }
 

@@ -30,7 +30,8 @@ namespace ThiepGenerator
                 BackColor = Color.FromArgb(248, 248, 252)
             };
 
-            float dpiScale = CreateGraphics().DpiX / 120f;
+            float dpiScale;
+            using (Graphics g = CreateGraphics()) dpiScale = g.DpiX / 120f;
 
             var card = new Panel
             {
@@ -171,7 +172,7 @@ namespace ThiepGenerator
                 }
                 if (codes.Count < soMa) { MessageBox.Show($"Chỉ tạo được {codes.Count}/{soMa} mã (do giới hạn ký tự)."); return; }
 
-                var save = new SaveFileDialog
+                using var save = new SaveFileDialog
                 {
                     Filter = "Excel|*.xlsx",
                     FileName = $"RandomCodes_{DateTime.Now:yyyyMMddHHmmss}.xlsx"
@@ -401,6 +402,7 @@ namespace ThiepGenerator
 
                 if (invalidCharRows.Count > 0)
                 {
+                    lblExcelInfo.Text = "";
                     MessageBox.Show(
                         "Không thể import vì có mã QR chứa ký tự đặc biệt không hợp lệ.\n" +
                         "Chỉ chấp nhận chữ, số, dấu '-' và '_'.",

@@ -51,11 +51,12 @@ namespace ThiepGenerator
 
         public void applyScales()
         {
-            float scale = this.CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = this.CreateGraphics()) scale = g.DpiX / 120f;
 
-            Font = new Font("Segoe UI", 9f / (this.CreateGraphics().DpiX / 120f), FontStyle.Regular, GraphicsUnit.Point);
+            Font = new Font("Segoe UI", 9f / scale, FontStyle.Regular, GraphicsUnit.Point);
             nudSize.Font = new Font("Segoe UI", (9f / scale), FontStyle.Regular);
-            txtHex.Font = new Font("Segoe UI", Font.Size / scale, FontStyle.Bold);
+            txtHex.Font = new Font("Segoe UI", 9f / scale, FontStyle.Bold);
             chkBold.Font = new Font("Segoe UI", 9f / scale, FontStyle.Bold);
             chkItalic.Font = new Font("Segoe UI", 9f / scale, FontStyle.Italic);
             chkUnderline.Font = new Font("Segoe UI", 9f / scale, FontStyle.Underline);
@@ -111,8 +112,10 @@ namespace ThiepGenerator
             {
                 try
                 {
+                    var before = _privateFonts.Families.Select(f => f.Name).ToList();
                     _privateFonts.AddFontFile(path);
-                    var ff = _privateFonts.Families[_privateFonts.Families.Length - 1];
+                    // Families xếp theo tên: font mới là họ chưa có trước đó, không phải phần tử cuối
+                    var ff = _privateFonts.Families.FirstOrDefault(f => !before.Contains(f.Name)) ?? _privateFonts.Families[_privateFonts.Families.Length - 1];
                     if (!cmbFont.Items.Contains(ff.Name)) cmbFont.Items.Add(ff.Name);
                     cmbFont.SelectedItem = ff.Name;
                 }
@@ -396,7 +399,8 @@ namespace ThiepGenerator
             Name = "TextLayerControl";
             Size = new Size(354, 70);
             ((System.ComponentModel.ISupportInitialize)nudSize).EndInit();
-            this.Font = new Font("Segoe UI", 9f / (this.CreateGraphics().DpiX / 120f), FontStyle.Regular, GraphicsUnit.Point);
+            using (Graphics g = this.CreateGraphics())
+                this.Font = new Font("Segoe UI", 9f / (g.DpiX / 120f), FontStyle.Regular, GraphicsUnit.Point);
 
 
 

@@ -94,14 +94,22 @@ public class DesignerTests(ServerFixture api)
             Assert.Equal(800, Ui.Get<Image>(main, "_background").Width);
 
             var layers = Columns(main, 2);
-            layers[0].Position = new PointF(7, 7);
             var preview = Ui.Get<PreviewPanel>(main, "preview");
+            // The last column selected, then fewer columns: the arrow keys no longer point at a column that is gone
+            ClickColumn(preview, layers[1], MouseButtons.Left);
+            layers = Columns(main, 1);
+            var before = layers[0].Position;
+            Ui.Call(preview, "OnKeyDown", new KeyEventArgs(Keys.Right));
+            Assert.Equal(before, layers[0].Position);
+
+            layers = Columns(main, 2);
+            layers[0].Position = new PointF(7, 7);
             preview.QrPosition = new PointF(5, 5);
             Ui.Click(main, "btnRsPos");
 
             Assert.True(dialogs.Done);
             Assert.Equal(new[] { new PointF(100, 200), new PointF(100, 320) }, layers.Select(l => l.Position));
-            Assert.Equal((new PointF(800 - 250 - 20, 20), 260), (preview.QrPosition, preview.QrSize));
+            Assert.Equal((new PointF(800 - 260 - 20, 20), 260), (preview.QrPosition, preview.QrSize));
         });
     }
 

@@ -141,7 +141,7 @@ public class ExportListTests(ServerFixture api)
         Ui.Run(() =>
         {
             using var dialogs = new Dialogs(Dialogs.File(_folder), Dialogs.Message("Bạn có chắc muốn xóa thiệp này?", DialogResult.Yes),
-                Dialogs.Message("Xác nhận lần 1", DialogResult.Yes), Dialogs.Message("Xác nhận lần 2", DialogResult.Yes), Dialogs.Message("Đã xoá toàn bộ thiệp!"));
+                Dialogs.Message("Bạn có chắc muốn xóa thiệp này?", DialogResult.Yes), Dialogs.Message("Xác nhận lần 1", DialogResult.Yes), Dialogs.Message("Xác nhận lần 2", DialogResult.Yes), Dialogs.Message("Đã xoá toàn bộ thiệp!"));
             using var main = Ui.OpenMain();
             var panel = OpenList(main, background: false);
 
@@ -149,6 +149,12 @@ public class ExportListTests(ServerFixture api)
             Ui.WaitFor(() => Grid(panel).Rows.Count == 2);
             Assert.DoesNotContain("D02", Cards(id));
             Assert.Contains("D03", Cards(id));
+
+            // Rows loaded from a file after the server's list have no server record: deleting one leaves the server's cards alone
+            panel.Load(new List<string[]> { new[] { "N01", "Mới" } }, null, PointF.Empty, 260, new List<TextLayer>(), _folder, null, false);
+            ClickCell(panel, "BtnXoa", 0);
+            Ui.Pump(300);
+            Assert.Contains("D01", Cards(id));
 
             Ui.Find<Button>(panel, "Reset dữ liệu").PerformClick();
             Ui.WaitFor(() => Grid(panel).Rows.Count == 0 && dialogs.Done);

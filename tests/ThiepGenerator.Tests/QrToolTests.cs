@@ -128,6 +128,14 @@ public class QrToolTests
 
             Ui.Find<Button>(page, "⬇ Xuất Excel").PerformClick();
             Assert.Equal(new[] { "", "QR", "X1", "X2" }, Files.Column(excel, 3).OrderBy(v => v));
+
+            // "Đọc QR" clicked again while a folder of 50+ images is read (the reading lets clicks through): one list, once
+            var blank = Files.Image(20, 20);
+            for (int i = 0; i < 50; i++) File.Copy(blank, Path.Combine(_folder, $"trang{i:D2}.png"));
+            var read = Ui.Find<Button>(page, "📂 Đọc QR");
+            page.BeginInvoke(new Action(read.PerformClick));
+            read.PerformClick();
+            Assert.Equal((53, true), (grid.Rows.Count, read.Enabled));
         });
     }
 

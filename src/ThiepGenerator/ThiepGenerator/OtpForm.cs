@@ -21,7 +21,8 @@ namespace ThiepGenerator
         private void InitializeOtpComponent()
         {
             // ===== SCALE THEO DPI =====
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             // ===== FORM =====
             this.Text = "Xác nhận email";

@@ -17,7 +17,8 @@ namespace ThiepGenerator
         #region RepositionQrSection
         private void RepositionQrSection()
         {
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             float labelSize = 9f / scale;
             var labelFont = new Font("Segoe UI", labelSize);
@@ -147,7 +148,7 @@ namespace ThiepGenerator
                     bool emojiFontExists = System.Drawing.FontFamily.Families
                             .Any(f => f.Name.Equals("Segoe UI Emoji", StringComparison.OrdinalIgnoreCase));
 
-                    float scaleFactor = this.CreateGraphics().DpiX / 120f;
+                    float scaleFactor = e.Graphics.DpiX / 120f;
                     float emojiSize = 11f / scaleFactor;
                     float emojiSize2 = 10f / scaleFactor;
                     using var fontEmoji = emojiFontExists
@@ -410,7 +411,8 @@ namespace ThiepGenerator
 
             _picNewVersion = picNew;
 
-            float scale = CreateGraphics().DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
             var lnkABC = new LinkLabel
             {
                 Text = "",
@@ -429,7 +431,9 @@ namespace ThiepGenerator
             {
                 if (stream != null)
                 {
-                    var img = Image.FromStream(stream);
+                    // GDI+ cần luồng mở suốt đời ảnh: chép sang Bitmap riêng trước khi đóng luồng
+                    using var loaded = Image.FromStream(stream);
+                    var img = new Bitmap(loaded);
                     btnTaoThiep.Image = img;
                     double ratio = (double)img.Height / img.Width;
                     btnTaoThiep.Height = (int)(btnTaoThiep.Width * ratio); // giữ đúng tỷ lệ
@@ -495,7 +499,7 @@ namespace ThiepGenerator
         #region BtnDownloadTemplate_Click
         private void BtnDownloadTemplate_Click(object sender, EventArgs e)
         {
-            var sfd = new SaveFileDialog
+            using var sfd = new SaveFileDialog
             {
                 Filter = "Excel File (*.xlsx)|*.xlsx",
                 FileName = "excel-mau.xlsx"
@@ -585,7 +589,8 @@ namespace ThiepGenerator
 
         private void BuildToolTab(TabPage tab)
         {
-            float scales = this.CreateGraphics().DpiX / 120f; // 120 = DPI chuẩn hiện tại trên máy bạn
+            float scales;
+            using (Graphics g = CreateGraphics()) scales = g.DpiX / 120f; // 120 = DPI chuẩn hiện tại trên máy bạn
 
             // TabControl
             var innerTab = new TabControl
@@ -643,7 +648,7 @@ namespace ThiepGenerator
                     bool emojiFontExists = System.Drawing.FontFamily.Families
                             .Any(f => f.Name.Equals("Segoe UI Emoji", StringComparison.OrdinalIgnoreCase));
 
-                    float scaleFactor = this.CreateGraphics().DpiX / 120f;
+                    float scaleFactor = e.Graphics.DpiX / 120f;
                     float emojiSize = 11f / scaleFactor;
                     float emojiSize2 = 10f / scaleFactor;
                     using var fontEmoji = emojiFontExists
