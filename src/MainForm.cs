@@ -213,8 +213,9 @@ namespace ThiepGenerator
                     }
                     catch (Exception ex)
                     {
-                        lblExcelInfo.Text = "Lỗi đọc Excel: " + ex.Message;
+                        lblExcelInfo.Text = "Lỗi đọc Excel!";
                         lblExcelInfo.ForeColor = Color.Red;
+                        MessageBox.Show("Lỗi đọc Excel:\n" + ex.Message, "Lỗi", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     }
                 }
             };
