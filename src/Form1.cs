@@ -243,8 +243,8 @@ namespace ThiepGenerator
         // Nút "TẠO QR CODE": việc tạo hàng loạt nằm ở QrPageState.Generate
         private void ProcessQrBatch(string excelPath, string outputFolder, Color color, bool showText, Button btnTao, Label lblProgress)
         {
-            float scale;
-            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
+            float dpiScale;
+            using (Graphics g = CreateGraphics()) dpiScale = g.DpiX / 120f;
             var state = new QrPageState
             {
                 owner = this,
@@ -254,7 +254,7 @@ namespace ThiepGenerator
                 showText = showText,
                 btnTao = btnTao,
                 lblProgress = lblProgress,
-                scale = scale
+                scale = dpiScale
             };
             state.Generate(btnTao, EventArgs.Empty);
         }
