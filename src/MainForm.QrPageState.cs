@@ -34,7 +34,7 @@ public partial class MainForm : Form
     private sealed class SubTabDrawer
     {
         public TabControl innerTab;
-        public float scales;
+        public float scale;
 
         internal void DrawTab(object s, DrawItemEventArgs e)
         {
@@ -52,8 +52,8 @@ public partial class MainForm : Form
             string[] icons = { "🎲", "⚙️", "🧰" };   // Generator, Cài đặt, Công cụ
 
             using var iconBrush = new SolidBrush(selected ? Color.FromArgb(200, 30, 30) : Color.FromArgb(200, 30, 30));
-            float emojiSize = 9f / scales;
-            float textSize  = 9f / scales;
+            float emojiSize = 9f / scale;
+            float textSize  = 9f / scale;
             using var emojiFont = new Font("Segoe UI Emoji", emojiSize);
             using var textFont = new Font("Segoe UI",
                 textSize, selected ? FontStyle.Bold : FontStyle.Bold);

@@ -29,8 +29,8 @@ namespace ThiepGenerator
 
         private void BuildQrReaderTool(TabPage tab)
         {
-            float inch;
-            using (Graphics g = CreateGraphics()) inch = g.DpiX / 120f;
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
 
             Panel scroll = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Color.FromArgb(248, 248, 252) };
             Panel card = new Panel
@@ -51,7 +51,7 @@ namespace ThiepGenerator
             Label lblIcon = new Label
             {
                 Text = "📷",
-                Font = new Font("Segoe UI Emoji", 20f / inch),
+                Font = new Font("Segoe UI Emoji", 20f / scale),
                 AutoSize = true,
                 Location = new Point(24, 20)
             };
@@ -59,7 +59,7 @@ namespace ThiepGenerator
             Label lblTitle = new Label
             {
                 Text = "Đọc QR Code từ ảnh",
-                Font = new Font("Segoe UI", 14f / inch, FontStyle.Bold),
+                Font = new Font("Segoe UI", 14f / scale, FontStyle.Bold),
                 ForeColor = Color.FromArgb(30, 30, 30),
                 AutoSize = true,
                 Location = new Point(100, 28)
@@ -77,7 +77,7 @@ namespace ThiepGenerator
             Label lblProgress = new Label
             {
                 Text = "",
-                Font = new Font("Segoe UI", 9f / inch),
+                Font = new Font("Segoe UI", 9f / scale),
                 ForeColor = Color.Blue,
                 AutoSize = true,
                 Location = new Point(24, 108)
@@ -94,7 +94,7 @@ namespace ThiepGenerator
                 RowHeadersVisible = false,
                 BackgroundColor = Color.White,
                 BorderStyle = BorderStyle.None,
-                Font = new Font("Segoe UI", 9f / inch),
+                Font = new Font("Segoe UI", 9f / scale),
                 AutoSizeRowsMode = DataGridViewAutoSizeRowsMode.None,
                 RowTemplate = { Height = 32 }
             };
@@ -113,7 +113,7 @@ namespace ThiepGenerator
                 BackColor = Color.FromArgb(220, 53, 69),
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new Font("Segoe UI", 11f / inch, FontStyle.Bold),
+                Font = new Font("Segoe UI", 11f / scale, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
             btnDoc.FlatAppearance.BorderSize = 0;
@@ -127,7 +127,7 @@ namespace ThiepGenerator
                 BackColor = Color.FromArgb(40, 167, 69),
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new Font("Segoe UI", 11f / inch, FontStyle.Bold),
+                Font = new Font("Segoe UI", 11f / scale, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
             btnExport.FlatAppearance.BorderSize = 0;
@@ -140,7 +140,7 @@ namespace ThiepGenerator
             Label lblFolder = new Label
             {
                 Text = "Chưa chọn thư mục",
-                Font = new Font("Segoe UI", 9f / inch),
+                Font = new Font("Segoe UI", 9f / scale),
                 ForeColor = Color.Gray,
                 AutoSize = false,
                 Width = 580,
@@ -151,7 +151,7 @@ namespace ThiepGenerator
             Label lblCount = new Label
             {
                 Text = "",
-                Font = new Font("Segoe UI", 9f / inch),
+                Font = new Font("Segoe UI", 9f / scale),
                 ForeColor = Color.Gray,
                 AutoSize = false,
                 Width = 580,
@@ -167,7 +167,7 @@ namespace ThiepGenerator
                 BackColor = Color.FromArgb(100, 60, 220),
                 ForeColor = Color.White,
                 FlatStyle = FlatStyle.Flat,
-                Font = new Font("Segoe UI", 11f / inch, FontStyle.Bold),
+                Font = new Font("Segoe UI", 11f / scale, FontStyle.Bold),
                 Cursor = Cursors.Hand
             };
             btnChonFolder.FlatAppearance.BorderSize = 0;

@@ -150,14 +150,14 @@ namespace ThiepGenerator
 
                     float scaleFactor = e.Graphics.DpiX / 120f;
                     float emojiSize = 11f / scaleFactor;
-                    float emojiSize2 = 10f / scaleFactor;
+                    float textSize = 10f / scaleFactor;
                     using var fontEmoji = emojiFontExists
                             ? new Font("Segoe UI Emoji", emojiSize)
                             : new Font("Segoe UI", emojiSize); // fallback nếu máy không có font emoji
 
                     using var fontText = isSelected
-                            ? new Font("Segoe UI", emojiSize2, FontStyle.Bold)
-                            : new Font("Segoe UI", emojiSize2, FontStyle.Bold);
+                            ? new Font("Segoe UI", textSize, FontStyle.Bold)
+                            : new Font("Segoe UI", textSize, FontStyle.Bold);
 
                     var g = e.Graphics;
                     g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
@@ -589,8 +589,8 @@ namespace ThiepGenerator
 
         private void BuildToolTab(TabPage tab)
         {
-            float scales;
-            using (Graphics g = CreateGraphics()) scales = g.DpiX / 120f; // 120 = DPI chuẩn hiện tại trên máy bạn
+            float scale;
+            using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f; // 120 = DPI chuẩn hiện tại trên máy bạn
 
             // TabControl
             var innerTab = new TabControl
@@ -599,7 +599,7 @@ namespace ThiepGenerator
                 DrawMode = TabDrawMode.OwnerDrawFixed,
                 ItemSize = new Size(170, 36),
                 SizeMode = TabSizeMode.Fixed,
-                Font = new Font("Segoe UI", 9f / scales),
+                Font = new Font("Segoe UI", 9f / scale),
             };
             innerTab.ItemSize = new Size(300, 44);
 
@@ -642,7 +642,7 @@ namespace ThiepGenerator
                     var g = e.Graphics;
                     g.TextRenderingHint = TextRenderingHint.ClearTypeGridFit;
 
-                    float spacing = 6 / scales;
+                    float spacing = 6 / scale;
 
                     // 1) Emoji
                     bool emojiFontExists = System.Drawing.FontFamily.Families
@@ -650,14 +650,14 @@ namespace ThiepGenerator
 
                     float scaleFactor = e.Graphics.DpiX / 120f;
                     float emojiSize = 11f / scaleFactor;
-                    float emojiSize2 = 10f / scaleFactor;
+                    float textSize = 10f / scaleFactor;
                     using var fontEmoji = emojiFontExists
                             ? new Font("Segoe UI Emoji", emojiSize)
                             : new Font("Segoe UI", emojiSize); // fallback nếu máy không có font emoji
 
                     using var fontText = isSelected
-                            ? new Font("Segoe UI", emojiSize2, FontStyle.Bold)
-                            : new Font("Segoe UI", emojiSize2, FontStyle.Bold);
+                            ? new Font("Segoe UI", textSize, FontStyle.Bold)
+                            : new Font("Segoe UI", textSize, FontStyle.Bold);
 
                     SizeF emojiSizeF = g.MeasureString(emojis[e.Index], fontEmoji);
                     SizeF textSizeF = g.MeasureString(page.Text, fontText);
