@@ -98,7 +98,7 @@ namespace ThiepGenerator
                 TabIndex = 25
             };
             chkShowQr = new CheckBox { AutoSize = true, ForeColor = Color.FromArgb(100, 60, 220), Location = new Point(24, 377), Margin = new Padding(4), Name = "chkShowQr", Size = new Size(18, 17), TabIndex = 26, UseVisualStyleBackColor = true };
-            label1 = new Label { Location = new Point(46, 368), Margin = new Padding(4, 0, 4, 0), Name = "label1", Size = new Size(282, 36), TabIndex = 27, Text = "Sử dụng QR Code", TextAlign = ContentAlignment.MiddleLeft };
+            lblShowQr = new Label { Location = new Point(46, 368), Margin = new Padding(4, 0, 4, 0), Name = "lblShowQr", Size = new Size(282, 36), TabIndex = 27, Text = "Sử dụng QR Code", TextAlign = ContentAlignment.MiddleLeft };
             flowLayers = new FlowLayoutPanel
             {
                 AutoSize = true,
@@ -216,13 +216,13 @@ namespace ThiepGenerator
                 TextAlign = ContentAlignment.MiddleLeft
             };
 
-            label2 = new Label
+            lblSecGroupBy = new Label
             {
                 Font = new Font("Segoe UI", 9F, FontStyle.Bold, GraphicsUnit.Point),
                 ForeColor = Color.FromArgb(64, 64, 64),
                 Location = new Point(18, 721),
                 Margin = new Padding(4, 0, 4, 0),
-                Name = "label2",
+                Name = "lblSecGroupBy",
                 Size = new Size(694, 31),
                 TabIndex = 30,
                 Text = "5. CHIA THIỆP ĐÃ TẠO THEO FOLDER"
@@ -303,9 +303,9 @@ namespace ThiepGenerator
             pnlLeft.Controls.Add(line2);
             pnlLeft.Controls.Add(line);
             pnlLeft.Controls.Add(trkQrSize);
-            pnlLeft.Controls.Add(label2);
+            pnlLeft.Controls.Add(lblSecGroupBy);
             pnlLeft.Controls.Add(cmbGroupBy);
-            pnlLeft.Controls.Add(label1);
+            pnlLeft.Controls.Add(lblShowQr);
             pnlLeft.Controls.Add(chkShowQr);
             pnlLeft.Controls.Add(cmbFieldCount);
             pnlLeft.Controls.Add(flowLayers);

@@ -156,7 +156,7 @@ namespace ThiepGenerator
 
             // --- THƯ MỤC XUẤT ---
             string outputFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "QROutput");
-            Label lblCol = new Label { Text = "Thư mục xuất:", Font = new Font("Segoe UI", 10 / scale), AutoSize = true, Location = new Point(20, 396) };
+            Label lblFolder = new Label { Text = "Thư mục xuất:", Font = new Font("Segoe UI", 10 / scale), AutoSize = true, Location = new Point(20, 396) };
 
             Button btnFolder = new Button
             {
@@ -230,7 +230,7 @@ namespace ThiepGenerator
             // --- ADD VÀO CARD ---
             card.Controls.AddRange(new Control[] {
                 lblTitle, pnlOnlyQr, pnlQrText, lblColorPrompt, btnColor,
-                lblFile, btnBrowse, lblFileName, lblCol, btnFolder, lblFolderPath,
+                lblFile, btnBrowse, lblFileName, lblFolder, btnFolder, lblFolderPath,
                 btnTao, lblProgress, llMauExcel
             });
 

@@ -128,14 +128,14 @@ namespace ThiepGenerator
                 Padding = new Padding(3)
             };
 
-            PictureBox onlyQr = new PictureBox
+            PictureBox picOnlyQr = new PictureBox
             {
                 Dock = DockStyle.Fill,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = Color.White
             };
 
-            pnlOnlyQr.Controls.Add(onlyQr);
+            pnlOnlyQr.Controls.Add(picOnlyQr);
 
 
             Panel pnlQrText = new Panel
@@ -146,14 +146,14 @@ namespace ThiepGenerator
                 Padding = new Padding(3)
             };
 
-            PictureBox qrText = new PictureBox
+            PictureBox picQrText = new PictureBox
             {
                 Dock = DockStyle.Fill,
                 SizeMode = PictureBoxSizeMode.Zoom,
                 BackColor = Color.White
             };
 
-            pnlQrText.Controls.Add(qrText);
+            pnlQrText.Controls.Add(picQrText);
 
             BarcodeWriter writer = new BarcodeWriter
             {
@@ -166,7 +166,7 @@ namespace ThiepGenerator
                 }
             };
 
-            onlyQr.Image = writer.Write("QRCode");
+            picOnlyQr.Image = writer.Write("QRCode");
 
             using Bitmap textQrBmp = writer.Write("QRCode");
 
@@ -200,7 +200,7 @@ namespace ThiepGenerator
                 }
             }
 
-            qrText.Image = combined;
+            picQrText.Image = combined;
 
             bool showText = false;
 
@@ -211,8 +211,8 @@ namespace ThiepGenerator
                 pnlQrText.BackColor = isText ? Color.Red : Color.LightGray;
             };
 
-            onlyQr.Click += (s, e) => updateTemplate(false);
-            qrText.Click += (s, e) => updateTemplate(true);
+            picOnlyQr.Click += (s, e) => updateTemplate(false);
+            picQrText.Click += (s, e) => updateTemplate(true);
 
             updateTemplate(false);
 

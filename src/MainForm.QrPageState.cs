@@ -100,7 +100,7 @@ public partial class MainForm : Form
         }
     }
 
-    // ==================== QR GENERATOR TAB ====================
+    // ==================== QR BATCH TAB ====================
     private sealed class QrPageState
     {
         public MainForm owner;

@@ -28,7 +28,7 @@ namespace ThiepGenerator
             btnRsPos.Font = labelFontBold;
             lblSecQR.Font = labelFontBold;
             lblSecExcel.Font = labelFontBold;
-            label2.Font = labelFontBold;
+            lblSecGroupBy.Font = labelFontBold;
 
             btnBackground.Font = labelFont;
             btnAddFont.Font = labelFont;
@@ -38,7 +38,7 @@ namespace ThiepGenerator
             lblNoiDung.Font = labelFont;
             lblExcelInfo.Font = labelFont;
             lblExcelGuide1.Font = labelFont;
-            label1.Font = labelFont;
+            lblShowQr.Font = labelFont;
             lblQrSize.Font = labelFont;
             lblLoaiQR.Font = labelFont;
             flowLayers.Font = labelFont;
@@ -52,7 +52,7 @@ namespace ThiepGenerator
             line2.Top = y - 25;
             lblSecQR.Top = y;
             chkShowQr.Top = lblSecQR.Bottom + 8;
-            label1.Top = chkShowQr.Top - 7;
+            lblShowQr.Top = chkShowQr.Top - 7;
             lblNoiDung.Top = chkShowQr.Top - 7;
             y = chkShowQr.Bottom + gap2;
             lblQrSize.Top = y;
@@ -76,8 +76,8 @@ namespace ThiepGenerator
             // Section 5: Nhóm theo cột
             y = lblExcelGuide1.Bottom + gap;
             line4.Top = y - 25;
-            label2.Top = y;
-            cmbGroupBy.Top = label2.Bottom + 8;
+            lblSecGroupBy.Top = y;
+            cmbGroupBy.Top = lblSecGroupBy.Bottom + 8;
 
             // Button Xuất thiệp
             y = cmbGroupBy.Bottom + gap;
@@ -196,7 +196,7 @@ namespace ThiepGenerator
             var tabInput = new TabPage("Tạo thiệp") { Padding = new Padding(0) };
             _tabDanhSach = new TabPage("Xuất thiệp") { Padding = new Padding(0) };
             var tabLienHe = new TabPage("Liên hệ") { Padding = new Padding(0) };
-            var tabInstall = new TabPage("QR Code") { Padding = new Padding(0) };
+            var tabTool = new TabPage("QR Code") { Padding = new Padding(0) };
 
             BuildHomeTab(tabHome);
 
@@ -206,7 +206,7 @@ namespace ThiepGenerator
 
             BuildHuongDanTab(tabHuongDan);
             BuildLienHeTab(tabLienHe);
-            BuildToolTab(tabInstall);
+            BuildToolTab(tabTool);
 
             _thiepListPanel = new ThiepListPanel();
             _thiepListPanel.Dock = DockStyle.Fill;
@@ -222,7 +222,7 @@ namespace ThiepGenerator
             tabControl.TabPages.Add(tabInput);
             tabControl.TabPages.Add(_tabDanhSach);
             tabControl.TabPages.Add(tabLienHe);
-            tabControl.TabPages.Add(tabInstall);
+            tabControl.TabPages.Add(tabTool);
 
             this.Controls.Add(tabControl);
 
@@ -285,10 +285,10 @@ namespace ThiepGenerator
                                 var savedLayers = LoadLayerState();
                                 if (savedLayers != null)
                                 {
-                                    int ml = cmbFieldCount.Items.IndexOf(savedLayers.ColumnCount);
-                                    if (ml >= 0)
+                                    int idx = cmbFieldCount.Items.IndexOf(savedLayers.ColumnCount);
+                                    if (idx >= 0)
                                     {
-                                        cmbFieldCount.SelectedIndex = ml;
+                                        cmbFieldCount.SelectedIndex = idx;
                                         RebuildLayers(savedLayers.ColumnCount, savedLayers.Layers);
                                     }
                                 }
@@ -413,7 +413,7 @@ namespace ThiepGenerator
 
             float scale;
             using (Graphics g = CreateGraphics()) scale = g.DpiX / 120f;
-            var lnkABC = new LinkLabel
+            var lnkUpdateVersion = new LinkLabel
             {
                 Text = "",
                 AutoSize = true,
@@ -425,7 +425,7 @@ namespace ThiepGenerator
                 VisitedLinkColor = Color.Red,
                 BackColor = Color.Transparent
             };
-            _lnkUpdateVersion = lnkABC;
+            _lnkUpdateVersion = lnkUpdateVersion;
 
             using (var stream = asm.GetManifestResourceStream("ThiepGenerator.btnTaoThiep.png"))
             {
@@ -443,22 +443,22 @@ namespace ThiepGenerator
 
             pnlTop.Controls.Add(btnTaoThiep);
             pnlTop.Controls.Add(picNew);
-            pnlTop.Controls.Add(lnkABC);
+            pnlTop.Controls.Add(lnkUpdateVersion);
 
             pnlTop.Resize += (s, e) =>
             {
                 btnTaoThiep.Left = (pnlTop.Width - btnTaoThiep.Width) / 2;
                 btnTaoThiep.Top = (pnlTop.Height - btnTaoThiep.Height) / 2; // giữa chiều cao panel
 
-                lnkABC.Left = (pnlTop.Width - lnkABC.PreferredWidth) - 50;
-                lnkABC.Top = (pnlTop.Height - lnkABC.Height) / 2;
+                lnkUpdateVersion.Left = (pnlTop.Width - lnkUpdateVersion.PreferredWidth) - 50;
+                lnkUpdateVersion.Top = (pnlTop.Height - lnkUpdateVersion.Height) / 2;
 
-                picNew.Left = lnkABC.Left - picNew.Width - 8;
-                picNew.Top = lnkABC.Top + (lnkABC.Height - picNew.Height) / 2;
+                picNew.Left = lnkUpdateVersion.Left - picNew.Width - 8;
+                picNew.Top = lnkUpdateVersion.Top + (lnkUpdateVersion.Height - picNew.Height) / 2;
             };
 
             // Click vào Link để nhảy tới trang cập nhật phần mềm
-            lnkABC.LinkClicked += (s, e) =>
+            lnkUpdateVersion.LinkClicked += (s, e) =>
             {
                 if (!string.IsNullOrWhiteSpace(_softUpdateLink))
                 {
@@ -682,14 +682,14 @@ namespace ThiepGenerator
             };
 
             // Tabs
-            var tabBarcode = new TabPage("Tạo mã ngẫu nhiên hàng loạt")
+            var tabRandomCode = new TabPage("Tạo mã ngẫu nhiên hàng loạt")
             {
                 Padding = new Padding(0),
                 BackColor = Color.FromArgb(248, 248, 252)
             };
 
             // Tools
-            BuildRandomCodeTool(tabBarcode);
+            BuildRandomCodeTool(tabRandomCode);
 
             var tabReader = new TabPage("Check QR Code")
             {
@@ -723,7 +723,7 @@ namespace ThiepGenerator
 
             BuildRutGonLinkTab(tabShortLink);
 
-            innerTab.TabPages.Add(tabBarcode);
+            innerTab.TabPages.Add(tabRandomCode);
             innerTab.TabPages.Add(tabQr);
             innerTab.TabPages.Add(tabReader);
             innerTab.TabPages.Add(tabQrBatch);

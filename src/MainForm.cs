@@ -67,8 +67,8 @@ namespace ThiepGenerator
         private FlowLayoutPanel flowLayers;
         private ComboBox cmbFieldCount;
         private CheckBox chkShowQr;
-        private Label label1;
-        private Label label2;
+        private Label lblShowQr;
+        private Label lblSecGroupBy;
         private ComboBox cmbGroupBy;
         private TrackBar trkQrSize;
         private Label line;

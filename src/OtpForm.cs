@@ -106,7 +106,7 @@ namespace ThiepGenerator
                 Cursor = Cursors.Hand,
                 TabIndex = 1
             };
-            btnGuiLai.Click += btnGuiMa_Click;
+            btnGuiLai.Click += btnGuiLai_Click;
 
             // ===== LABEL LOI =====
             lblError = new Label
@@ -168,7 +168,7 @@ namespace ThiepGenerator
         }
 
         // ===== NUT GUI LAI - CHO 60S =====
-        private async void btnGuiMa_Click(object sender, EventArgs e)
+        private async void btnGuiLai_Click(object sender, EventArgs e)
         {
             if ((DateTime.Now - _lastGuiMa).TotalSeconds < 60)
             {

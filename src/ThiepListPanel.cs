@@ -238,8 +238,8 @@ namespace ThiepGenerator
                 Padding = new Padding(6, 4, 6, 4)
             };
 
-            Label lblLabel = new Label { Text = "Tên file:", Left = 6, Top = 8, AutoSize = true, Font = new Font("Segoe UI", 9 / scale) };
-            _chkUseMa = new CheckBox { Text = "Mã", AutoSize = true, Left = lblLabel.Right + 8, Top = 8, Font = new Font("Segoe UI", 9 / scale), Checked = true };
+            Label lblFileName = new Label { Text = "Tên file:", Left = 6, Top = 8, AutoSize = true, Font = new Font("Segoe UI", 9 / scale) };
+            _chkUseMa = new CheckBox { Text = "Mã", AutoSize = true, Left = lblFileName.Right + 8, Top = 8, Font = new Font("Segoe UI", 9 / scale), Checked = true };
             _cmbName1 = new ComboBox { Left = _chkUseMa.Right + 10, Top = 6, Height = 28, AutoSize = true, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9 / scale) };
             _cmbName2 = new ComboBox { Left = _cmbName1.Right + 10, Top = 6, Height = 28, AutoSize = true, DropDownStyle = ComboBoxStyle.DropDownList, Font = new Font("Segoe UI", 9 / scale) };
             Label lblExample = new Label { Name = "lblExample", Text = "", AutoSize = true, Left = _cmbName2.Right + 15, Top = 11, ForeColor = Color.Gray, Font = new Font("Segoe UI", 8 / scale) };
@@ -247,7 +247,7 @@ namespace ThiepGenerator
             _chkUseMa.CheckedChanged += (s, e) => UpdateNamingExample(lblExample);
             _cmbName1.SelectedIndexChanged += (s, e) => UpdateNamingExample(lblExample);
             _cmbName2.SelectedIndexChanged += (s, e) => UpdateNamingExample(lblExample);
-            panel.Controls.AddRange(new Control[] { lblLabel, _chkUseMa, _cmbName1, _cmbName2, lblExample });
+            panel.Controls.AddRange(new Control[] { lblFileName, _chkUseMa, _cmbName1, _cmbName2, lblExample });
 
             return panel;
         }
