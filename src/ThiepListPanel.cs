@@ -368,7 +368,7 @@ namespace ThiepGenerator
                         {
                             if (frm.ShowDialog(this) == DialogResult.OK)
                             {
-                                var tab = ((Form)TopLevelControl!).Controls.OfType<TabControl>().FirstOrDefault();
+                                var tab = TopLevelControl!.Controls.OfType<TabControl>().FirstOrDefault();
                                 if (tab != null)
                                 {
                                     foreach (TabPage tp in tab.TabPages)
@@ -960,8 +960,8 @@ namespace ThiepGenerator
                         if (i >= 0 && i < _thiepIds.Count)
                         {
                             await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
-                                new { idThiep = _thiepIds[i], trangThai = -1 });
-                            _rowStatus[i] = -1;
+                                new { idThiep = _thiepIds[i], trangThai = StatusError });
+                            _rowStatus[i] = StatusError;
                         }
                     }
 
@@ -1058,7 +1058,7 @@ namespace ThiepGenerator
 
                 BeginInvoke(new Action(() =>
                 {
-                    var tab = ((Form)TopLevelControl!).Controls.OfType<TabControl>().FirstOrDefault();
+                    var tab = TopLevelControl!.Controls.OfType<TabControl>().FirstOrDefault();
                     foreach (TabPage tp in tab!.TabPages)
                     {
                         if (tp.Text == "Tạo thiệp")
@@ -1129,7 +1129,7 @@ namespace ThiepGenerator
                 if (index >= 0 && index < _thiepIds.Count)
                 {
                     await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
-                        new { idThiep = _thiepIds[index], trangThai = -1 });
+                        new { idThiep = _thiepIds[index], trangThai = StatusError });
                     if (index < _rowStatus.Count)
                     {
                         _rowStatus[index] = StatusError;
@@ -1159,7 +1159,7 @@ namespace ThiepGenerator
                 }
                 BeginInvoke(new Action(() =>
                 {
-                    var tab = ((Form)TopLevelControl!).Controls.OfType<TabControl>().FirstOrDefault();
+                    var tab = TopLevelControl!.Controls.OfType<TabControl>().FirstOrDefault();
                     foreach (TabPage tp in tab!.TabPages)
                     {
                         if (tp.Text == "Tạo thiệp")
@@ -1257,7 +1257,7 @@ namespace ThiepGenerator
                         if (i < _thiepIds.Count)
                         {
                             await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
-                                new { idThiep = _thiepIds[i], trangThai = -1 });
+                                new { idThiep = _thiepIds[i], trangThai = StatusError });
                             _rowStatus[i] = StatusError;
                         }
                         await ApiClient.LogActionAsync("Lỗi tạo thiệp (xuất toàn bộ)", $"Dòng {i}: {ex.Message}");
@@ -1294,7 +1294,7 @@ namespace ThiepGenerator
                     {
                         if (frm.ShowDialog(this) == DialogResult.OK)
                         {
-                            var tab = ((Form)TopLevelControl!).Controls.OfType<TabControl>().FirstOrDefault();
+                            var tab = TopLevelControl!.Controls.OfType<TabControl>().FirstOrDefault();
                             if (tab != null)
                             {
                                 foreach (TabPage tp in tab.TabPages)
@@ -1398,7 +1398,7 @@ namespace ThiepGenerator
             if (resp?.Success != true) return false;
 
             await ApiClient.PostAsync<ApiResponse>("api/thiep/updateTrangThai",
-                new { idThiep = idThiep, trangThai = 1 });
+                new { idThiep = idThiep, trangThai = StatusDone });
 
             return true;
         }
