@@ -41,7 +41,7 @@ namespace ThiepGenerator
 
 
         // =====================================================
-        // TOOL 1 : QR CODE GENERATOR
+        // QR CODE GENERATOR
         // =====================================================
 
         private void BuildQrGeneratorTool(TabPage tab)
@@ -377,11 +377,9 @@ namespace ThiepGenerator
 
                     if (showText)
                     {
-                        int fixedBottom = 80;
-
                         result = new Bitmap(
                             qrBmp.Width,
-                            qrBmp.Height + fixedBottom);
+                            qrBmp.Height + textHeight);
 
                         using (Graphics g = Graphics.FromImage(result))
                         {
@@ -408,7 +406,7 @@ namespace ThiepGenerator
                                         0,
                                         qrBmp.Height - 30,
                                         result.Width,
-                                        fixedBottom),
+                                        textHeight),
                                     sf);
                             }
                         }

@@ -368,9 +368,8 @@ namespace ThiepGenerator
                                     "Lỗi kết nối", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     return;
                 }
-                string currentVersion = CurrentVersion;
                 var result = await ApiClient.GetAsync<VersionResponse>(
-                    $"api/thiep/checkVersion?version={Uri.EscapeDataString(currentVersion)}");
+                    $"api/thiep/checkVersion?version={Uri.EscapeDataString(CurrentVersion)}");
 
                 if (result is null || !result.Success) return;   // offline or API error
 
