@@ -64,25 +64,25 @@ public partial class MainForm : Form
             string title = tab.Text;
 
             // Center toàn bộ cụm (icon + gap + text) trong bounds
-            var size1 = g.MeasureString(ic, emojiFont);
-            var size2 = g.MeasureString(title, textFont);
+            var iconSize = g.MeasureString(ic, emojiFont);
+            var titleSize = g.MeasureString(title, textFont);
             float gap = 3f;
-            float totalW = size1.Width + gap + size2.Width;
+            float totalW = iconSize.Width + gap + titleSize.Width;
 
             // Nếu tổng không vừa bounds, fallback chỉ text; text luôn center dù có icon.
             bool fits = totalW <= e.Bounds.Width - 8;
             float startX = fits ? e.Bounds.X + (e.Bounds.Width - totalW) / 2f
-                                : e.Bounds.X + (e.Bounds.Width - size2.Width) / 2f;
+                                : e.Bounds.X + (e.Bounds.Width - titleSize.Width) / 2f;
             float boundY = e.Bounds.Y + (e.Bounds.Height - 4) / 2f;
 
             if (fits)
             {
                 g.DrawString(ic, emojiFont, iconBrush,
-                    new PointF(startX, boundY - size1.Height / 2f));
+                    new PointF(startX, boundY - iconSize.Height / 2f));
             }
 
             // textX = sau icon nếu fits + gap; còn lại = center tab
-            float textX = fits ? (startX + size1.Width + gap) : startX;
+            float textX = fits ? (startX + iconSize.Width + gap) : startX;
 
             // Clip region = bounds của TabRect — ngăn text vượt border dù font quá lớn
             var clipRect = new RectangleF(e.Bounds.X + 2, e.Bounds.Y,
@@ -90,7 +90,7 @@ public partial class MainForm : Form
             g.SetClip(clipRect);
 
             g.DrawString(title, textFont, iconBrush,
-                new PointF(textX, boundY - size2.Height / 2f));
+                new PointF(textX, boundY - titleSize.Height / 2f));
             g.ResetClip();
         }
 
